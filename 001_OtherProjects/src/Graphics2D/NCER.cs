@@ -324,7 +324,7 @@ namespace Glycerin.Graphics2D
                     if (hasMosaic) Utils.Warning ("OAM has Mosaic flag set.");
                     
                     // BGRA4 (Attribute16)?
-                    int colorDepth = (first & 0x2000) > 0 ? 3 : 4;
+                    int colorDepth = (first & 0x2000) > 0 ? 4 : 3;
                     
                     int shapeType = first >> 14;
                     Utils.AssertIDE (shapeType != 3, "OAM has invalid shape type 3");
