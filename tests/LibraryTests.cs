@@ -134,7 +134,7 @@ namespace GlycerinMapViewer.Tests
         [Fact]
         public void NcerReadsSectionsByTheirMagicAndRefusesAnUnknownOne()
         {
-            byte[] cebk = Cebk(0, new[] { new ushort[] { 0, 0, 0 } }, null);
+            byte[] cebk = Cebk(new[] { new ushort[] { 0, 0, 0 } }, null);
             byte[] labl = Section("LBAL", Write(w => { w.Write(0u); w.Write(5u); w.Write(Encoding.ASCII.GetBytes("walk\0run\0")); }));
             byte[] uext = Section("TXEU", Write(w => w.Write(7u)));
 
@@ -158,24 +158,24 @@ namespace GlycerinMapViewer.Tests
                 0x2100, 0x3000, 0x1000,     // 256 colours, rotated or scaled: those bits select a parameter, not flips
             };
             NCER.CEBK cebk = null;
-            string warnings = CaptureConsole(() => cebk = new NCER(Reader(File("RECN", Cebk(0, new[] { oams }, null)))).Cebk);
+            string warnings = CaptureConsole(() => cebk = new NCER(Reader(File("RECN", Cebk(new[] { oams }, null)))).Cebk);
             Assert.Equal(new[] { "-8,-16 64x64 False False 5 2", "32,16 32x16 True False 1023 1", "0,0 8x32 False True 0 0", "0,0 8x8 False False 0 1" },
                 Enumerable.Range(0, 4).Select(i => cebk[0][i]).Select(o => $"{o.X},{o.Y} {o.Width}x{o.Height} {o.FlipH} {o.FlipV} {o.TileIndex} {o.PaletteIndex}"));
             // only a 256-colour OAM is expected to have no palette of its own
             Assert.Contains("nonzero palette index with color depth 4 (index 1)", warnings);
             Assert.DoesNotContain("(index 2)", warnings);
 
-            Assert.Throws<InvalidDataException>(() => new NCER(Reader(File("RECN", Cebk(0, new[] { new ushort[] { 0xC000, 0, 0 } }, null)))));
+            Assert.Throws<InvalidDataException>(() => new NCER(Reader(File("RECN", Cebk(new[] { new ushort[] { 0xC000, 0, 0 } }, null)))));
         }
 
         [Fact]
         public void CellPartitionsAreReadAtTheirOffsetOrSpanAllTiles()
         {
             ushort[][] cells = { new ushort[] { 0, 0, 0 }, new ushort[] { 0, 0, 0 } };
-            NCER.CEBK with = new NCER(Reader(File("RECN", Cebk(0, cells, new[] { 0, 0x80, 0x80, 0x40 })))).Cebk;
+            NCER.CEBK with = new NCER(Reader(File("RECN", Cebk(cells, new[] { 0, 0x80, 0x80, 0x40 })))).Cebk;
             Assert.Equal(new[] { 0, 0x80, 0x80, 0x40 }, with.Partitions.SelectMany(p => new[] { p.Start, p.Length }));
 
-            NCER.CEBK without = new NCER(Reader(File("RECN", Cebk(0, cells, null)))).Cebk;
+            NCER.CEBK without = new NCER(Reader(File("RECN", Cebk(cells, null)))).Cebk;
             Assert.Equal(new[] { 0, -1, 0, -1 }, without.Partitions.SelectMany(p => new[] { p.Start, p.Length }));
         }
 

@@ -70,14 +70,14 @@ namespace GlycerinMapViewer.Tests
         }
 
         // A cell bank: each cell a run of OAMs of three attribute words; partitions, if given, a start and a length a cell.
-        public static byte[] Cebk(int flags, ushort[][] cells, int[] partitions)
+        public static byte[] Cebk(ushort[][] cells, int[] partitions)
         {
             return Section("KBEC", Write(w =>
             {
                 int oamBytes = 0;
                 foreach (ushort[] cell in cells)
                     oamBytes += cell.Length * 2;
-                w.Write((short)cells.Length); w.Write((short)0); w.Write(0x18u); w.Write(flags);
+                w.Write((short)cells.Length); w.Write((short)0); w.Write(0x18u); w.Write(0);
                 w.Write(partitions == null ? 0u : (uint)(0x18 + cells.Length * 8 + oamBytes)); w.Write(0L);
                 int offset = 0;
                 foreach (ushort[] cell in cells)

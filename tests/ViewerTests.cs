@@ -96,7 +96,7 @@ namespace GlycerinMapViewer.Tests
                 (ushort)(o.x & 0x1FF | (o.flipH ? 0x1000 : 0) | (o.flipV ? 0x2000 : 0) | o.size << 14),
                 (ushort)(o.tile | o.palette << 12),
             }).ToArray()).ToArray();
-            string bank = Save("cells.NCER", File("RECN", Cebk(0, cells, null)));
+            string bank = Save("cells.NCER", File("RECN", Cebk(cells, null)));
 
             int[,] expected = new int[64, 64];
             foreach (var o in oams)
