@@ -52,20 +52,22 @@ namespace GlycerinMapViewer.Tests
         {
             byte[] abnk = Write(w =>
             {
-                w.Write((ushort)2); w.Write((ushort)3);
-                w.Write(0x10u); w.Write(0x30u); w.Write(0x48u);
+                w.Write((ushort)3); w.Write((ushort)4);
+                w.Write(0x10u); w.Write(0x40u); w.Write(0x60u);
                 // animations: frame count, data type, 1, 2, offset of the first frame reference
                 w.Write(2); w.Write((ushort)0); w.Write((ushort)1); w.Write(2u); w.Write(0u);
                 w.Write(1); w.Write((ushort)2); w.Write((ushort)1); w.Write(2u); w.Write(16u);
+                w.Write(1); w.Write((ushort)1); w.Write((ushort)1); w.Write(2u); w.Write(24u);
                 // frame references: offset of the frame data, unknown, BEEF
-                foreach (uint offset in new uint[] { 0, 4, 8 })
+                foreach (uint offset in new uint[] { 0, 4, 8, 16 })
                 {
                     w.Write(offset); w.Write((ushort)0); w.Write((ushort)0xBEEF);
                 }
-                // frames: index and a word of type 0, twice; index, BEEF, x and y of type 2
+                // frames: index and a word of type 0, twice; index, BEEF, x and y of type 2; index, transform (4.12 fixed point), x and y of type 1
                 w.Write((ushort)3); w.Write((ushort)0x1234);
                 w.Write((ushort)4); w.Write((ushort)0x5678);
                 w.Write((ushort)5); w.Write((ushort)0xBEEF); w.Write((short)3); w.Write((short)-4);
+                w.Write((ushort)6); foreach (ushort value in new ushort[] { 0xF800, 0x1800, 0xF000, 0x1000, 0xFC00 }) w.Write(value); w.Write((short)3); w.Write((short)-4);
             });
             string logfile = Path.GetTempFileName();
             Logger.logfile = logfile;
@@ -81,7 +83,8 @@ namespace GlycerinMapViewer.Tests
                 Logger.printConsole = Logger.printFile = false;
             }
 
-            string[] frames = { "FrameData0: 0003 1234\n", "FrameData0: 0004 5678\n", "FrameData2: 0005 BEEF    3   -4\n" };
+            string[] frames = { "FrameData0: 0003 1234\n", "FrameData0: 0004 5678\n", "FrameData2: 0005 BEEF    3   -4\n",
+                "FrameData1: 0006 | F800 1800 F000 1000 FC00    3   -4  (-0.5 | 1.5 | -1 | 1 | -0.25)\n" };
             foreach (string log in new[] { printed, System.IO.File.ReadAllText(logfile) })
                 foreach (string frame in frames)
                     Assert.Contains("Glycerin.NANR+ABNK+" + frame, log);

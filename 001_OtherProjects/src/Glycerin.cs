@@ -89,15 +89,13 @@ namespace Glycerin
         {
             uint num = reader.ReadUInt32();
             int decimalPart = (int)num & 0xFFF;
-            int normalPart  = (int)(num & 0x7FFFF000) >> 12;
-            int sign = (int)(num >> 31);
+            int normalPart  = (int)num >> 12;
         
             float result = normalPart + decimalPart/4096f;
-            result *= (sign > 0 ? -1 : 1);
             return result;
         }
         
-        // V16 is a representation of 12-bit plus signbit. It has a 0.12 format
+        // V16 is a 16-bit two's complement number. It has a 4.12 format
         // It is used for values between -8 and 8
         public static float ReadDSV16 (BinaryReader reader)
         {
@@ -108,15 +106,13 @@ namespace Glycerin
         public static float ShortToV16 (ushort s)
         {
             int decimalPart = s & 0xFFF;
-            int normalPart  = (s & 0x7000) >> 12;
-            int sign = s >> 15;
+            int normalPart  = (short)s >> 12;
         
             float result = normalPart + decimalPart/4096f;
-            result *= (sign > 0 ? -1 : 1);
             return result;
         }
         
-        // T16 is a representation of 11-bit plus signbit. It has a 11.4 format.
+        // T16 is a 16-bit two's complement number. It has a 12.4 format.
         // It is used for values between -2048 and 2048.
         public static float ReadDST16 (BinaryReader reader)
         {
@@ -127,11 +123,9 @@ namespace Glycerin
         public static float ShortToT16 (ushort s)
         {
             int decimalPart = s & 0xF;
-            int normalPart  = (s & 0x7FF0) >> 4;
-            int sign = s >> 15;
+            int normalPart  = (short)s >> 4;
         
             float result = normalPart + decimalPart/16f;
-            result *= (sign > 0 ? -1 : 1);
             return result;
         }
     }
