@@ -145,6 +145,7 @@ namespace GlycerinMapViewer.Tests
             Assert.Equal(1, ncer.Cebk.CellCount);
             Assert.Equal(new[] { "walk", "run" }, new[] { ncer.Labl[0], ncer.Labl[1] });
             Assert.Equal(7u, ncer.Uext.Value);
+            Assert.Equal(1, new NCERold(Reader(File("RECN", cebk))).Cebk.CellCount);
 
             InvalidDataException e = Assert.Throws<InvalidDataException>(() => new NCER(Reader(File("RECN", cebk, Section("XXXX", new byte[4])))));
             Assert.Contains("XXXX", e.Message);

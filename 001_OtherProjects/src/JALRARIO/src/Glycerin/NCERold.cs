@@ -18,7 +18,7 @@ namespace Glycerin {
 			cebk = new CEBK(reader);
 			
 			long pos = reader.BaseStream.Position;
-			if (SectionCount <= 2) {
+			if (SectionCount == 2) {
 				// LABL (optional) or UEXT (not optional when LABL is present)
 				try {
 					labl = new LABL(reader);
