@@ -3,6 +3,8 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Glycerin;
+using Glycerin.Graphics2D;
 using Xunit;
 using static GlycerinMapViewer.Tests.NitroBytes;
 
@@ -116,6 +118,18 @@ namespace GlycerinMapViewer.Tests
                 for (int y = 0; y < 64; y++)
                     for (int x = 0; x < 64; x++)
                         Assert.Equal(expected[x, y], shown.GetPixel(x, y).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void APanelBuiltWithoutColumnsLaysItsCellsOutInEight()
+        {
+            NCER ncer = new NCER(Reader(File("RECN", Cebk(new[] { new ushort[] { 0, 0, 0 }, new ushort[] { 0, 0, 0 } }, null))));
+            NCERPanel panel = new NCERPanel(ncer, new NCGR(Reader(System.IO.File.ReadAllBytes(Tiles()))), new NCLR(Reader(System.IO.File.ReadAllBytes(Palette()))), 16, 0, ImageMode.AUTO);
+            using (Form window = new Form())
+            {
+                window.Controls.Add(panel);
+                Assert.Equal(new Size(8 * 16, 16), panel.Image.Size);
             }
         }
 

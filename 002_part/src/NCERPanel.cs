@@ -18,7 +18,7 @@ namespace GlycerinMapViewer
 		private ImageMode imageMode;
 
 		// Number of columns in the resulting image.
-		private int numCols;
+		private int numCols = 8;
 
 		public NCERPanel( NCER ncer, NCGR ncgr, NCLR nclr, int panelSize, int palidx, ImageMode imageMode, int numCols ) : this( ncer, ncgr, nclr, panelSize, palidx, imageMode )
 		{
