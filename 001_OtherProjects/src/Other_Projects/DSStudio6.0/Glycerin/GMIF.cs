@@ -19,7 +19,7 @@ namespace Glycerin
         }
         public long GMIFEnd
         {
-            get { return gmifStart - 4 + sectionSize; }
+            get { return gmifStart - 8 + sectionSize; }
         }
 
         public GMIF(BinaryReader stream, NDirectory rootDir, FATEntry[] fat)
