@@ -78,7 +78,7 @@ namespace Glycerin
             offset_0xB8 = reader.ReadUInt32 ();
             offset_0xBC = reader.ReadUInt32 ();
             
-            nintentoLogo = reader.ReadBytes (156);
+            nintendoLogo = reader.ReadBytes (156);
             nintendoLogoCRC = reader.ReadUInt16 ();
             headerCRC = reader.ReadUInt16 ();
             
@@ -226,7 +226,7 @@ namespace Glycerin
         uint offset_0xB8;
         uint offset_0xBC;
         
-        byte[] nintentoLogo;
+        byte[] nintendoLogo;
         ushort nintendoLogoCRC;
         ushort headerCRC;
         

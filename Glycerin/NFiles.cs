@@ -82,10 +82,10 @@ namespace Glycerin
 
     class NDirectory : NFile
     {
-        private int dirDum;
+        private int dirNum;
         public int DirNum
         {
-            get { return dirDum; }
+            get { return dirNum; }
         }
         
         private uint dirContentsOffset;
@@ -126,13 +126,13 @@ namespace Glycerin
             if ((parentNum & 0xF000) > 0)
                 parentNum &= 0x0FFF;
             contents = new List<NFile>();
-            this.dirDum = num;
+            this.dirNum = num;
         }
 
 
         public NDirectory getDirectory(int num)
         {
-            if (dirDum == num)
+            if (dirNum == num)
                 return this;
             NDirectory dir = null;
             for (int i = 0; i < Contents.Count && dir == null; i++)

@@ -84,7 +84,7 @@ namespace Glycerin.Graphics2D
             int flags;
             
             /// <summary>
-            /// The bank of cells, as used by NCGa (the bank of character arrays) which we're making something out of.
+            /// The bank of cells, as used by NCGR (the bank of character arrays) which we're making something out of.
             /// </summary>
             public CellData this[int index]
             {
