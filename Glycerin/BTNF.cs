@@ -84,14 +84,14 @@ namespace Glycerin {
 						if ((dirID & 0xF000) != 0xF000) {
 							throw new Exception("Something went wrong. I think...");
 						}
-						var parDir = rootDir.getDirectory(dirID & 0xFFF) as NDirectory;
-						parDir.Name = fName;
+						var subDir = rootDir.getDirectory(dirID & 0xFFF) as NDirectory;
+						subDir.Name = fName;
 
-						if (!currentDir.Contents.Contains(parDir)) {
+						if (!currentDir.Contents.Contains(subDir)) {
 							throw new Exception("I might not get the format then...");
 						}
 						
-						if (parDir.DirNum == 0) {
+						if (subDir.DirNum == 0) {
 							throw new Exception("Apperently the root directory can also have a name...");
 						}
 					} else {

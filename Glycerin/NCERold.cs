@@ -38,7 +38,7 @@ namespace Glycerin {
 			private ushort numCells;
 			private ushort extendedCells;
 			private uint twentyfour;
-			private int various;
+			private int flags;
 			private uint partitionoffset;
 			private uint[] padding;
 			
@@ -50,8 +50,8 @@ namespace Glycerin {
 			public PartitionData[] Partition { get { return partitions; } }
 			public int CellCount { get { return cells.Length; } }
 			
-			public int LeftShift { get { return various & 3; } }
-			public bool SubImages { get { return (various & 4) > 0; } }
+			public int LeftShift { get { return flags & 3; } }
+			public bool SubImages { get { return (flags & 4) > 0; } }
 			
 			public CEBK (BinaryReader reader) : base(reader) {
 				long start = reader.BaseStream.Position - 8;
@@ -66,8 +66,8 @@ namespace Glycerin {
 				twentyfour = reader.ReadUInt32();
 				Utils.AssertIDE(twentyfour == 24, "Value at 0xC in CEBK is not 0x18 but 0x{0:X}", twentyfour);
 				
-				various = reader.ReadInt32();
-				Utils.AssertIDE(various <= 7, "unknown value in CEBK is not <= 7 but 0x{0:X}", various);
+				flags = reader.ReadInt32();
+				Utils.AssertIDE(flags <= 7, "unknown value in CEBK is not <= 7 but 0x{0:X}", flags);
 				
 				partitionoffset = reader.ReadUInt32();
 				
