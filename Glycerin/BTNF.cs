@@ -57,7 +57,7 @@ namespace Glycerin {
 			// Setup the directory structure
 			for (int i = 1; i < numberOfDirs; i++) {
 				dirs.Add(currentDir = new NDirectory(stream, i));
-				rootDir.getDirectory((int)currentDir.ParentNum).Add (currentDir);
+				rootDir.getDirectory(currentDir.ParentNum).Add (currentDir);
 			}
 			
 			for (int i = 0; i < numberOfDirs; i++) {
@@ -79,12 +79,12 @@ namespace Glycerin {
 					string fName = new string(stream.ReadChars(l & 0x7F));
 					
 					if (isDir) {
-						int dirID = (int) stream.ReadUInt16();
+						int dirID = stream.ReadUInt16();
 						
 						if ((dirID & 0xF000) != 0xF000) {
 							throw new Exception("Something went wrong. I think...");
 						}
-						var subDir = rootDir.getDirectory(dirID & 0xFFF) as NDirectory;
+						var subDir = rootDir.getDirectory(dirID & 0xFFF);
 						subDir.Name = fName;
 
 						if (!currentDir.Contents.Contains(subDir)) {

@@ -4,7 +4,6 @@ namespace Glycerin {
 	using System.IO;
 	
 	using Glycerin.Interfaces;
-	using Math=System.Math;
 	
 	public class NCGR : NitroFile, IGraphics {
 		private CHAR charSection;

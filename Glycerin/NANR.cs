@@ -29,7 +29,6 @@ namespace Glycerin
             long pos = reader.BaseStream.Position;
             abnk = new ABNK(reader);
             reader.BaseStream.Position = pos + abnk.SectionSize;
-            pos = reader.BaseStream.Position;
 
             if (SectionCount >= 2)
             {
